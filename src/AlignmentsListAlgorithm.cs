@@ -1,5 +1,4 @@
 using System.Collections;
-using Agilent.PhysicsServices;
 using Agilent.Physics.AlignmentsList;
 
 namespace Agilent.Physics

@@ -1,6 +1,5 @@
 using System.Collections;
 using Agilent.SAPhysics.Interfaces;
-using Agilent.PhysicsServices;
 
 namespace Agilent.Physics
 {
@@ -8,7 +7,7 @@ namespace Agilent.Physics
     /// This class registers the PhysicsService class with PhysicsServer
     /// </summary>
 	[RequestAttribute("AlignmentsList")]  
-	public class AlignmentsListAlgorithmBuilder : Agilent.PhysicsServices.PhysicsAlgorithmBuilder
+	public class AlignmentsListAlgorithmBuilder : Agilent.Physics.PhysicsAlgorithmBuilder
 	{
 		/// <summary>
 		/// Hashtable of alignments
@@ -40,7 +39,7 @@ namespace Agilent.Physics
         /// Create an instance of the object that will get executed in PhysicsServer
         /// </summary>
         /// <returns></returns>
-        public override Agilent.PhysicsServices.IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server)
+        public override Agilent.Physics.IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server)
         {
             // Each request gets a fresh algorithm, and it holds the collections assigned at
             // construction time, not any later reassignment.
@@ -54,7 +53,7 @@ namespace Agilent.Physics
         /// <param name="server"></param>
         /// <param name="args"></param>
         /// <returns></returns>
-        public override Agilent.PhysicsServices.IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, Hashtable args)
+        public override Agilent.Physics.IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, Hashtable args)
         {
             // Internal requests get the same reply as client requests; args is not used.
             return new AlignmentsListAlgorithm(server, m_GroupsList, m_AlignmentsHT); 
