@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Threading;
-using Agilent.Physics;
+using Agilent.SAPhysics.Interfaces;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,17 +9,21 @@ using Xunit;
 namespace Agilent.Physics.Tests
 {
     /// <summary>
-    /// What a host hands the server: its alignment builder under "Alignment" and its measurement
-    /// algorithms' builders.
+    /// The alignment builder that a host hands in under "Alignment": one alignment, "Zero".
     /// </summary>
     public class AlignmentBuilder : PhysicsAlignmentAlgorithmBuilder
     {
         public override IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server) { return null; }
         public override IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, Hashtable args) { return null; }
-        public override IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server, string s) { return s == "Zero" ? new Algorithm(server) : null; }
+        public override IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server, string s) { return s == "Zero" ? new ZeroAlignment(server) : null; }
         public override IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, string s, Hashtable args) { return ConstructAlgorithm(server, s); }
         public override ArrayList GroupsList { get; } = new ArrayList { "Zeroes" };
         public override Hashtable AlignmentsHT { get; } = new Hashtable { { "Zero", 1 } };
+    }
+
+    public class ZeroAlignment : Algorithm
+    {
+        public ZeroAlignment(PhysicsServer server) : base(server) { }
     }
 
     public class Builder : PhysicsAlgorithmBuilder
@@ -31,17 +35,24 @@ namespace Agilent.Physics.Tests
     }
 
     /// <summary>
-    /// A measurement algorithm whose Execute runs what the test gives it; it counts its completions.
+    /// A measurement algorithm whose Execute and preview run what the test gives it. Each
+    /// completion releases Completed, with the run's information kept in Information.
     /// </summary>
     public class Algorithm : PhysicsAlgorithm
     {
         public Action<Algorithm, IPhysicsParameters> OnExecute;
+        public Func<IPhysicsParameters, EventArgs> OnPreview;
         public readonly SemaphoreSlim Completed = new SemaphoreSlim(0);
+        public readonly ManualResetEventSlim AbortCalled = new ManualResetEventSlim();
+        public PhysicsInformation[] Information;
         public Algorithm(PhysicsServer server) : base(server) { }
         public override void Execute(IPhysicsParameters parameters) { if (OnExecute != null) OnExecute(this, parameters); }
-        public override void FireComplete() { Completed.Release(); }
+        public override void FireComplete() { Information = RetrieveErrorInfo(); Completed.Release(); }
+        public override void Abort(IPhysicsParameters parameters) { AbortCalled.Set(); base.Abort(parameters); }
+        protected override EventArgs LockedPreviewSettings(IPhysicsParameters parameters) { return OnPreview(parameters); }
         public bool Aborting { get { return m_currentAbortHandler.abortRequested(); } }
         public object Result { set { m_returnData = value; } }
+        public PhysicsAlgorithmBuilder Builder { get { return m_myBuilder; } }
     }
 
     /// <summary>
@@ -55,23 +66,33 @@ namespace Agilent.Physics.Tests
         public override string ToString() { return "Value=" + Value; }
     }
 
+    /// <summary>
+    /// Keeps what a BaseComplete or AbortComplete handler received.
+    /// </summary>
+    public class Outcome
+    {
+        public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+        public PhysicsResultEventArgs Result;
+        public void Handle(object sender, PhysicsResultEventArgs e) { Result = e; Done.Set(); }
+        public string Text { get { return Result.getInformation()[0].Text; } }
+    }
+
     public static class Host
     {
         public const int Timeout = 10000;
 
-        public static PhysicsServer Start()
+        /// <summary>
+        /// Starts a server the way a host does: the caller's builders, an alignment builder under
+        /// "Alignment" and the "Measure" request.
+        /// </summary>
+        public static PhysicsServer Start(Hashtable builders = null)
         {
-            Hashtable builders = new Hashtable();
-            builders["Alignment"] = new AlignmentBuilder();
+            builders = builders ?? new Hashtable();
+            builders["Alignment"] = builders["Alignment"] ?? new AlignmentBuilder();
             builders["Measure"] = new Builder(server => new Algorithm(server));
             PhysicsServer physicsServer = new PhysicsServer(builders);
             physicsServer.Init();
             return physicsServer;
-        }
-
-        public static void Wait(SemaphoreSlim done)
-        {
-            Assert.True(done.Wait(Timeout), "timed out");
         }
     }
 }

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Xunit;
+
+namespace Agilent.Physics.Tests
+{
+    public class AbortTests
+    {
+        private const string Processed = "Abort processed. Server has finished aborting request";
+
+        [Fact]
+        public void AbortOfRunningRequestCancelsIt()
+        {
+            PhysicsServer server = Host.Start();
+            try
+            {
+                Algorithm algorithm = (Algorithm)server.InitializeAlgorithm("Measure");
+                ManualResetEventSlim started = new ManualResetEventSlim();
+                algorithm.OnExecute = (a, p) =>
+                {
+                    started.Set();
+                    SpinWait.SpinUntil(() => a.Aborting, Host.Timeout);
+                };
+                Parameters running = new Parameters { RequestID = Guid.NewGuid() };
+                Outcome cancelled = new Outcome();
+                Outcome aborted = new Outcome();
+                algorithm.AddBaseCompleteHandler(cancelled.Handle, running.Guid);
+                algorithm.AddAbortCompleteHandler(aborted.Handle, running.Guid);
+                algorithm.Schedule(running, false);
+                Assert.True(started.Wait(Host.Timeout));
+                algorithm.Abort(running);
+                Assert.Equal("Execution cancelled due to an abort.", cancelled.Text);
+                Assert.Equal(running.RequestID, cancelled.Result.GetRequestID());
+                Assert.True(aborted.Done.Wait(Host.Timeout));
+                Assert.Equal(Processed, aborted.Text);
+                Assert.Equal(running.RequestID, aborted.Result.GetRequestID());
+
+                started.Reset();
+                Parameters forced = new Parameters();
+                Outcome forceAborted = new Outcome();
+                algorithm.AddAbortCompleteHandler(forceAborted.Handle, forced.Guid);
+                algorithm.Schedule(forced, false);
+                Assert.True(started.Wait(Host.Timeout));
+                server.ForceAbort();
+                Assert.True(forceAborted.Done.Wait(Host.Timeout));
+                Assert.Equal(Processed, forceAborted.Text);
+                Assert.Equal(0, algorithm.Completed.CurrentCount);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void AbortOfQueuedRequestRemovesIt()
+        {
+            PhysicsServer server = Host.Start();
+            try
+            {
+                Algorithm algorithm = (Algorithm)server.InitializeAlgorithm("Measure");
+                List<int> executed = new List<int>();
+                algorithm.OnExecute = (a, p) => executed.Add(((Parameters)p).Value);
+                server.PauseAndWait();
+                Parameters queued = new Parameters { Value = 1, RequestID = Guid.NewGuid() };
+                algorithm.Schedule(queued, false);
+                Outcome aborted = new Outcome();
+                Outcome other = new Outcome();
+                algorithm.AddAbortCompleteHandler(aborted.Handle, queued.Guid);
+                algorithm.AddAbortCompleteHandler(other.Handle, Guid.NewGuid());
+                algorithm.Abort(queued);
+                Assert.Equal(Processed, aborted.Text);
+                Assert.Equal(queued.RequestID, aborted.Result.GetRequestID());
+                Assert.False(other.Done.IsSet);
+
+                algorithm.Schedule(new Parameters { Value = 2 }, false);
+                server.Continue();
+                Assert.True(algorithm.Completed.Wait(Host.Timeout));
+                Assert.Equal(new[] { 2 }, executed);
+            }
+            finally
+            {
+                server.Continue();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void AbortOfUnknownRequestIsIgnored()
+        {
+            PhysicsServer server = Host.Start();
+            try
+            {
+                Algorithm algorithm = (Algorithm)server.InitializeAlgorithm("Measure");
+                Parameters unknown = new Parameters();
+                Outcome ignored = new Outcome();
+                Outcome idle = new Outcome();
+                algorithm.AddAbortCompleteHandler(ignored.Handle, unknown.Guid);
+                algorithm.AddBaseCompleteHandler(idle.Handle, unknown.Guid);
+                algorithm.Abort(unknown);
+                Assert.Equal("Abort ignored. Could not find request on the queue", ignored.Text);
+                Assert.Equal("Abort Ignored, algorithm idle.", idle.Text);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void RequestAbortedBeforeItRunsIsNotExecuted()
+        {
+            PhysicsServer server = Host.Start();
+            try
+            {
+                Algorithm algorithm = (Algorithm)server.InitializeAlgorithm("Measure");
+                List<int> executed = new List<int>();
+                algorithm.OnExecute = (a, p) => executed.Add(((Parameters)p).Value);
+                Parameters marked = new Parameters { Value = 1, RequestID = Guid.NewGuid(), AbortRequested = true };
+                Outcome aborted = new Outcome();
+                algorithm.AddAbortCompleteHandler(aborted.Handle, marked.Guid);
+                algorithm.Schedule(marked, false);
+                algorithm.Schedule(new Parameters { Value = 2 }, false);
+                Assert.True(algorithm.Completed.Wait(Host.Timeout));
+                Assert.Equal(new[] { 2 }, executed);
+                Assert.Equal(Processed, aborted.Text);
+                Assert.Equal(marked.RequestID, aborted.Result.GetRequestID());
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}
