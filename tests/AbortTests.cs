@@ -37,14 +37,18 @@ namespace Agilent.Physics.Tests
                 Assert.Equal(running.RequestID, aborted.Result.GetRequestID());
 
                 started.Reset();
+                // ForceAbort marks the request before it aborts it, so an algorithm that unwinds
+                // at once can also bring an "Abort ignored" first.
                 Parameters forced = new Parameters();
-                Outcome forceAborted = new Outcome();
-                algorithm.AddAbortCompleteHandler(forceAborted.Handle, forced.Guid);
+                ManualResetEventSlim forceAborted = new ManualResetEventSlim();
+                algorithm.AddAbortCompleteHandler((sender, e) =>
+                {
+                    if (e.getInformation()[0].Text == Processed) forceAborted.Set();
+                }, forced.Guid);
                 algorithm.Schedule(forced, false);
                 Assert.True(started.Wait(Host.Timeout));
                 server.ForceAbort();
-                Assert.True(forceAborted.Done.Wait(Host.Timeout));
-                Assert.Equal(Processed, forceAborted.Text);
+                Assert.True(forceAborted.Wait(Host.Timeout));
                 Assert.Equal(0, algorithm.Completed.CurrentCount);
             }
             finally
@@ -62,7 +66,7 @@ namespace Agilent.Physics.Tests
                 Algorithm algorithm = (Algorithm)server.InitializeAlgorithm("Measure");
                 List<int> executed = new List<int>();
                 algorithm.OnExecute = (a, p) => executed.Add(((Parameters)p).Value);
-                server.PauseAndWait();
+                Host.PauseAndWait(server);
                 Parameters queued = new Parameters { Value = 1, RequestID = Guid.NewGuid() };
                 algorithm.Schedule(queued, false);
                 Outcome aborted = new Outcome();

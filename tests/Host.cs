@@ -94,5 +94,15 @@ namespace Agilent.Physics.Tests
             physicsServer.Init();
             return physicsServer;
         }
+
+        /// <summary>
+        /// PauseAndWait, failing instead of hanging when the queues do not pause.
+        /// </summary>
+        public static void PauseAndWait(PhysicsServer server)
+        {
+            Thread pausing = new Thread(server.PauseAndWait) { IsBackground = true };
+            pausing.Start();
+            Assert.True(pausing.Join(Timeout), "the queues did not pause");
+        }
     }
 }

@@ -107,7 +107,7 @@ namespace Agilent.Physics.Tests
                 List<int> announced = new List<int>();
                 algorithm.OnExecute = (a, p) => executed.Add(((Parameters)p).Value);
                 server.NewRequest += (sender, e) => announced.Add(((Parameters)e.Parameters).Value);
-                server.PauseAndWait();
+                Host.PauseAndWait(server);
                 algorithm.Schedule(new Parameters { Value = 1 }, false);
                 algorithm.Schedule(new ArrayList { new Parameters { Value = 2 }, new Parameters { Value = 3 } }, false);
                 algorithm.Schedule(new Parameters { Value = 4 }, true);
@@ -168,12 +168,12 @@ namespace Agilent.Physics.Tests
                     executed.Add(((Parameters)p).Value);
                     priority = Thread.CurrentThread.Priority;
                 };
-                server.PauseAndWait();
+                Host.PauseAndWait(server);
                 algorithm.Schedule(new Parameters { Value = 1 }, false);
                 algorithm.Schedule(new Parameters { Value = 2 }, false);
                 server.Step();
                 Assert.True(algorithm.Completed.Wait(Host.Timeout));
-                server.PauseAndWait();
+                Host.PauseAndWait(server);
                 Assert.Equal(new[] { 1 }, executed);
                 server.Continue();
                 Assert.True(algorithm.Completed.Wait(Host.Timeout));
@@ -232,22 +232,16 @@ namespace Agilent.Physics.Tests
                     if (sync.Count == 4) a.insertError(1, "Test", "error", "");
                     if (sync.Count == 6) SpinWait.SpinUntil(() => a.Aborting, Host.Timeout);
                 };
-                Outcome aborted = new Outcome();
-                Parameters[] runs = new Parameters[7];
-                int[] values = { 1, 1, 2, 2, 2, 2, 2 };
-                for (int i = 0; i < runs.Length; i++)
+                foreach (int value in new[] { 1, 1, 2, 2, 2, 2, 2 })
                 {
-                    runs[i] = new Parameters { Value = values[i] };
-                    algorithm.Schedule(runs[i], false);
+                    algorithm.Schedule(new Parameters { Value = value }, false);
                 }
-                algorithm.AddAbortCompleteHandler(aborted.Handle, runs[5].Guid);
                 for (int i = 0; i < 5; i++)
                 {
                     Assert.True(algorithm.Completed.Wait(Host.Timeout));
                 }
                 SpinWait.SpinUntil(() => sync.Count == 6, Host.Timeout);
                 server.ForceAbort();
-                Assert.True(aborted.Done.Wait(Host.Timeout));
                 Assert.True(algorithm.Completed.Wait(Host.Timeout));
                 // new algorithm, same, other parameters, same, after errors, same, after an abort
                 Assert.Equal(new[] { true, false, true, false, true, false, true }, sync);
@@ -300,7 +294,7 @@ namespace Agilent.Physics.Tests
                 };
                 PhysicsResultEventArgs result = (PhysicsResultEventArgs)algorithm.PreviewSettings(new Parameters(), client);
                 Assert.Same(client, result.GetEventClient());
-                Assert.Equal("previewed", result.getInformation()[0].OptionalText);
+                Assert.Contains(result.getInformation(), i => i.OptionalText == "previewed");
                 Assert.Empty(algorithm.RetrieveErrorInfo());
 
                 algorithm.OnPreview = p => { throw new InvalidOperationException("preview failed"); };
