@@ -5,7 +5,6 @@ using System.Threading;
 using Agilent.Physics;
 using Agilent.Physics.AlignmentsList;
 using Agilent.Physics.RequestTypesList;
-using Agilent.SAPhysics.Interfaces;
 
 namespace Example
 {

@@ -1,5 +1,6 @@
 // Stands in for IPCLibrary's MemoryMappedFile, which can't be had: it hands the work on to
-// System.IO.MemoryMappedFiles, so another process that opens the same named map reads the data.
+// System.IO.MemoryMappedFiles, so whoever opens the same named map reads the data (on Windows any
+// process; under Mono, which keeps named maps without a file in the process, the same process).
 using System.IO.MemoryMappedFiles;
 
 namespace IPCLibrary

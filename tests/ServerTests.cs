@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using Agilent.Physics.AlignmentsList;
 using Agilent.Physics.Batch;
 using Agilent.Physics.Logging;
 using Agilent.Physics.ParallelBatch;
