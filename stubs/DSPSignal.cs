@@ -27,22 +27,18 @@ namespace Agilent.SAPhysics.DSPSignal
     {
         private DataBuffer<double> m_DoubleData;
         private DataBuffer<float> m_FloatData;
-        private int m_Length;
 
         public void AssignDataBuffer(DataBuffer<double> buffer, int length)
         {
             m_DoubleData = buffer;
-            m_Length = length;
         }
 
         public void AssignDataBuffer(DataBuffer<float> buffer, int length)
         {
             m_FloatData = buffer;
-            m_Length = length;
         }
 
         public DataBuffer<double> DoubleData { get { return m_DoubleData; } }
         public DataBuffer<float> FloatData { get { return m_FloatData; } }
-        public int Length { get { return m_Length; } }
     }
 }
