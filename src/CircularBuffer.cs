@@ -3,8 +3,8 @@ using System.Text;
 
 
 /// <summary>
-/// Fixed-capacity ring of strings guarded by a lock on the instance; Put never checks IsFull, so
-/// m_Used is the count of puts minus gets and can exceed m_Size.
+/// Fixed-capacity ring of strings guarded by a lock on the instance; Put on a full buffer throws,
+/// so m_Used never exceeds m_Size.
 /// </summary>
 public class CircularBuffer
 {
@@ -27,8 +27,13 @@ public class CircularBuffer
     {
         lock (this)
         {
+            if (IsFull())
+            {
+                // Callers must check IsFull first or handle this exception.
+                throw new Exception("Buffer is Full.");
+            }
             m_Buffer[m_WritePos] = s;
-            // With size 4, positions run 0,1,2,3,0; the fifth Put overwrites the oldest slot.
+            // With size 4, positions run 0,1,2,3,0; the fifth Put throws until a Get frees a slot.
             m_WritePos = (m_WritePos + 1) % m_Size;
             m_Used++;
         }

@@ -29,6 +29,7 @@ namespace Agilent.Physics
     abstract public class PhysicsAlgorithm : MarshalByRefObject, IPhysicsAlgorithm5
     {
         protected static IPCLibrary.MemoryMappedFile m_SharedMemoryPool  = null;
+        private static readonly object sm_SharedMemoryPoolLock = new object();
         protected static IPhysicsParameters m_PreviousParameters = null;
         protected static readonly object sm_PreviewSettingsLock = new object();
         /// <summary>
@@ -779,7 +780,7 @@ namespace Agilent.Physics
 
             /// <summary>
             /// Release runs in the reverse order of acquisition. The is_disposed flag makes a
-            /// second Dispose call, including the one from the finalizer, do nothing.
+            /// second Dispose call do nothing.
             /// </summary>
             public void Dispose()
             {
@@ -792,10 +793,11 @@ namespace Agilent.Physics
                 }
             }
 
-            /// When the object is garbage collected.
+            /// When the object is garbage collected. The locks belong to the thread that took them,
+            /// so the finalizer's thread releases only what it holds itself.
             ~AlgorithmLock()
             {
-                Dispose();
+                if (sm_ExecuteAlgorithmLock.IsWriteLockHeld) Dispose();
             }
         }
 
@@ -1046,8 +1048,11 @@ namespace Agilent.Physics
 
         private void SharedMemoryPool_Init()
         {
-            if (m_SharedMemoryPool == null)
-                m_SharedMemoryPool = new IPCLibrary.MemoryMappedFile(1000 * 64000, "PhysicsData");
+            lock (sm_SharedMemoryPoolLock)
+            {
+                if (m_SharedMemoryPool == null)
+                    m_SharedMemoryPool = new IPCLibrary.MemoryMappedFile(1000 * 64000, "PhysicsData");
+            }
         }
 
         #endregion
@@ -1141,11 +1146,18 @@ namespace Agilent.Physics
 
                 // Only handlers registered with an owner Guid equal to the given guid are invoked.
                 // A handler that throws is skipped, and the remaining handlers still run.
-                IEnumerator ie = this.m_BaseCompleteHT.Keys.GetEnumerator();
+                // A snapshot is walked, so a handler can add or remove entries without invalidating
+                // this loop.
+                Hashtable theCopy;
+                lock (m_lockobject)
+                {
+                    theCopy = (Hashtable)m_BaseCompleteHT.Clone();
+                }
+                IEnumerator ie = theCopy.Keys.GetEnumerator();
                 while (ie.MoveNext())
                 {
                     BaseCompleteEventHandler handler = ie.Current as BaseCompleteEventHandler;
-                    Guid thisOwnerGuid = (Guid)m_BaseCompleteHT[handler];
+                    Guid thisOwnerGuid = (Guid)theCopy[handler];
                     try
                     {
                         if (thisOwnerGuid == guid)
@@ -1190,14 +1202,14 @@ namespace Agilent.Physics
             if (m_AbortCompleteHT != null)
             {
                 Dictionary<AbortCompleteEventHandler, Guid> theCopy = new Dictionary<AbortCompleteEventHandler, Guid>();
-                // A snapshot of the handlers is taken under the monitor, and handlers are invoked
-                // outside it. A handler can therefore add or remove entries without invalidating
-                // this loop.
-                System.Threading.Monitor.Enter(this);
-                foreach (DictionaryEntry entry in m_AbortCompleteHT)
-                    theCopy.Add((AbortCompleteEventHandler)entry.Key, (Guid)entry.Value);
-
-                System.Threading.Monitor.Exit(this);
+                // A snapshot of the handlers is taken under the lock that Add and Remove use, and
+                // handlers are invoked outside it. A handler can therefore add or remove entries
+                // without invalidating this loop.
+                lock (m_lockobject)
+                {
+                    foreach (DictionaryEntry entry in m_AbortCompleteHT)
+                        theCopy.Add((AbortCompleteEventHandler)entry.Key, (Guid)entry.Value);
+                }
                 foreach (KeyValuePair<AbortCompleteEventHandler, Guid> entry in theCopy)
                 {
                     AbortCompleteEventHandler handler = entry.Key;

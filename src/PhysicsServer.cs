@@ -358,11 +358,12 @@ namespace Agilent.Physics
         // calibrator and/or watcher.
         internal void FireNewRequest(IPhysicsParameters parameters)
         {
-            // The handler is read twice here, so a handler removed between the check and the call
-            // can leave it null.
-            if (NewRequest != null)
+            // The handler is read once, so a handler removed between the check and the call
+            // cannot leave it null.
+            NewRequestEventHandler newRequest = NewRequest;
+            if (newRequest != null)
             {
-                NewRequest(this, new NewRequestEventArgs(parameters as IPhysicsParameters2));
+                newRequest(this, new NewRequestEventArgs(parameters as IPhysicsParameters2));
             }
         }
 
@@ -542,7 +543,9 @@ namespace Agilent.Physics
 								QueueServer qs = new QueueServer(this);
 								qs.ThreadPriority = this.ThreadPriority;
 								qs.Init(queueid);
-								m_QueueServers.Add(qs);
+								// A new list replaces the old one, so a loop over the old list is not
+								// disturbed.
+								m_QueueServers = new List<QueueServer>(m_QueueServers) { qs };
 								m_QueueMap.Add(queueid, m_QueueServers.Count - 1);
 							}
 						}
@@ -657,13 +660,18 @@ namespace Agilent.Physics
         /// </summary>
         internal void Stop()
         {
-            // The loop exits once the current request returns. Queued requests are discarded, not
-            // run.
-            m_QueueServerState = QueueServerStates.ShuttingDown;
-            m_RequestQueue.Clear();
-            if (m_ActiveAlgorithm != null)
+            // The loop exits once the current request returns, or at once when paused. Queued
+            // requests are discarded, not run.
+            lock (this)
             {
-                m_ActiveAlgorithm.Abort(null);
+                m_QueueServerState = QueueServerStates.ShuttingDown;
+            }
+            m_RequestQueue.Clear();
+            m_PauseAutoResetEvent.Set();
+            PhysicsAlgorithm activeAlgorithm = m_ActiveAlgorithm;
+            if (activeAlgorithm != null)
+            {
+                activeAlgorithm.Abort(null);
             }
         }
 
@@ -672,12 +680,14 @@ namespace Agilent.Physics
         /// </summary>
         internal void ForceAbort()
         {
-            if ((m_ActiveAlgorithm != null) && (m_ActiveParameters != null))
+            PhysicsAlgorithm activeAlgorithm = m_ActiveAlgorithm;
+            IPhysicsParameters activeParameters = m_ActiveParameters;
+            if ((activeAlgorithm != null) && (activeParameters != null))
             {
                 // The flag is set before Abort, so the algorithm sees the request as aborted while
                 // it unwinds.
-                m_ActiveParameters.AbortRequested = true;
-                m_ActiveAlgorithm.Abort(m_ActiveParameters);
+                activeParameters.AbortRequested = true;
+                activeAlgorithm.Abort(activeParameters);
                 // ProcessRequest thread will take care of exiting and clearing request from queue.
             }
         }
@@ -738,17 +748,23 @@ namespace Agilent.Physics
         internal void ProcessRequest()
         {
             // Paused is only ever entered on this thread, so the loop condition sees Running or
-            // ShuttingDown.
+            // ShuttingDown. A ShuttingDown set by Stop is never overwritten here.
             while (m_QueueServerState == QueueServerStates.Running)
             {
                 try
                 {
                     if (m_QueueServerPaused)
                     {
-                        m_QueueServerState = QueueServerStates.Paused;
+                        lock (this)
+                        {
+                            if (m_QueueServerState == QueueServerStates.Running) m_QueueServerState = QueueServerStates.Paused;
+                        }
                         m_QueueIsPausedAutoResetEvent.Set();
                         m_PauseAutoResetEvent.WaitOne();
-                        m_QueueServerState = QueueServerStates.Running;
+                        lock (this)
+                        {
+                            if (m_QueueServerState == QueueServerStates.Paused) m_QueueServerState = QueueServerStates.Running;
+                        }
                     }
 
                     // Picks up ThreadPriority changes made through the server after the thread

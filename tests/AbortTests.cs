@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Agilent.SAPhysics.Interfaces;
 using Xunit;
 
 namespace Agilent.Physics.Tests
@@ -25,7 +26,13 @@ namespace Agilent.Physics.Tests
                 Parameters running = new Parameters { RequestID = Guid.NewGuid() };
                 Outcome cancelled = new Outcome();
                 Outcome aborted = new Outcome();
-                algorithm.AddBaseCompleteHandler(cancelled.Handle, running.Guid);
+                BaseCompleteEventHandler once = null;
+                once = (sender, e) =>
+                {
+                    algorithm.RemoveBaseCompleteHandler(once, running.Guid);
+                    cancelled.Handle(sender, e);
+                };
+                algorithm.AddBaseCompleteHandler(once, running.Guid);
                 algorithm.AddAbortCompleteHandler(aborted.Handle, running.Guid);
                 algorithm.Schedule(running, false);
                 Assert.True(started.Wait(Host.Timeout));

@@ -224,6 +224,7 @@ namespace Agilent.Physics.Tests
             buffer.Put("a");
             buffer.Put("b");
             Assert.True(buffer.IsFull());
+            Assert.Throws<Exception>(() => buffer.Put("x"));
             Assert.Equal("a", buffer.Get());
             buffer.Put("c");
             Assert.Equal("c" + Environment.NewLine + "b" + Environment.NewLine, buffer.ToString());

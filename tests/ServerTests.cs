@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Agilent.Physics.Batch;
 using Agilent.Physics.Logging;
@@ -187,6 +188,23 @@ namespace Agilent.Physics.Tests
         }
 
         [Fact]
+        public void StopEndsAPausedQueue()
+        {
+            PhysicsServer server = Host.Start();
+            Thread stopping = new Thread(server.Stop) { IsBackground = true };
+            try
+            {
+                Host.PauseAndWait(server);
+                stopping.Start();
+                Assert.True(stopping.Join(Host.Timeout), "Stop did not end the paused queue");
+            }
+            finally
+            {
+                server.Continue();
+            }
+        }
+
+        [Fact]
         public void EachRunStartsWithACleanErrorList()
         {
             PhysicsServer server = Host.Start();
@@ -325,6 +343,19 @@ namespace Agilent.Physics.Tests
                 }
                 Assert.True(executed.Wait(Host.Timeout));
                 Assert.True(previewed.Wait(Host.Timeout));
+
+                // The finalizer's thread does not hold the locks, so it must leave them alone.
+                IDisposable held = PhysicsAlgorithm.Lock();
+                MethodInfo finalize = held.GetType().GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance);
+                Exception thrown = null;
+                Thread finalizer = new Thread(() =>
+                {
+                    try { finalize.Invoke(held, null); } catch (Exception e) { thrown = e; }
+                });
+                finalizer.Start();
+                finalizer.Join();
+                held.Dispose();
+                Assert.Null(thrown);
             }
             finally
             {
