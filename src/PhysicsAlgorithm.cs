@@ -376,8 +376,8 @@ namespace Agilent.Physics
                 try
                 {
 
-                    // Both ABORTED and RUNNING report a cancelled execution. BEFORE_RUN reports
-                    // that the abort was ignored.
+                    // Both ABORTED and RUNNING report a cancelled execution. BEFORE_RUN and Finished
+                    // report that the abort was ignored.
                     switch (m_ExecutionStatus)
                     {
                         case ExecutionStatus.ABORTED:
@@ -387,6 +387,7 @@ namespace Agilent.Physics
                             "BaseEvent", 
                             InformationType.INFO);
                             break;
+                        case ExecutionStatus.Finished:
                         case ExecutionStatus.BEFORE_RUN:
                             physicsInfo = new PhysicsInformation(100, 
                             "Information", 

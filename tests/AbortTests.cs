@@ -18,13 +18,15 @@ namespace Agilent.Physics.Tests
             {
                 Algorithm algorithm = (Algorithm)server.InitializeAlgorithm("Measure");
                 ManualResetEventSlim started = new ManualResetEventSlim();
+                Outcome cancelled = new Outcome();
+                // The run goes on until BaseComplete arrives, so the abort finds it running.
                 algorithm.OnExecute = (a, p) =>
                 {
                     started.Set();
                     SpinWait.SpinUntil(() => a.Aborting, Host.Timeout);
+                    cancelled.Done.Wait(Host.Timeout);
                 };
                 Parameters running = new Parameters { RequestID = Guid.NewGuid() };
-                Outcome cancelled = new Outcome();
                 Outcome aborted = new Outcome();
                 BaseCompleteEventHandler once = null;
                 once = (sender, e) =>
@@ -112,6 +114,15 @@ namespace Agilent.Physics.Tests
                 algorithm.Abort(unknown);
                 Assert.Equal("Abort ignored. Could not find request on the queue", ignored.Text);
                 Assert.Equal("Abort Ignored, algorithm idle.", idle.Text);
+
+                algorithm.Schedule(new Parameters(), false);
+                Assert.True(algorithm.Completed.Wait(Host.Timeout));
+                Host.PauseAndWait(server);
+                Parameters afterRun = new Parameters();
+                Outcome idleAfterRun = new Outcome();
+                algorithm.AddBaseCompleteHandler(idleAfterRun.Handle, afterRun.Guid);
+                algorithm.Abort(afterRun);
+                Assert.Equal("Abort Ignored, algorithm idle.", idleAfterRun.Text);
             }
             finally
             {
