@@ -420,8 +420,8 @@ namespace Agilent.Physics
                     // Listeners are matched by parameters.Guid. The request ID is passed on only
                     // when the parameters implement IPhysicsParameters3, otherwise Guid.Empty is
                     // used.
-                    IPhysicsParameters3 parameters2 = parameters as IPhysicsParameters3;
-                    if (parameters2 != null) { FireBaseComplete(parameters.Guid, results, parameters2.RequestID); }
+                    IPhysicsParameters3 parameters3 = parameters as IPhysicsParameters3;
+                    if (parameters3 != null) { FireBaseComplete(parameters.Guid, results, parameters3.RequestID); }
                     else { FireBaseComplete(parameters.Guid, results, Guid.Empty); }
                 }
             }
@@ -536,19 +536,19 @@ namespace Agilent.Physics
             // the current handler.
             m_currentAbortHandler = (AbortHandler)newAbortHandler;
 
-            PhysicsParameters physcialParameters = (PhysicsParameters)parameters;
+            PhysicsParameters physicalParameters = (PhysicsParameters)parameters;
             // A true result from SetAbortHandler is handled as an abort that arrived before the
             // run started. The handler is detached, the instance's own handler is restored and
             // AbortComplete is raised. The method then returns true without clearing memory or
             // errors, so the caller must not go on to execute.
-            if (physcialParameters.SetAbortHandler(m_currentAbortHandler))
+            if (physicalParameters.SetAbortHandler(m_currentAbortHandler))
             {
                 //We need to overwrite the abort handler so the next Setter is reset to null
-                physcialParameters.SetAbortHandler(null);
+                physicalParameters.SetAbortHandler(null);
                 m_currentAbortHandler = m_myAbortHandler;
 
-                IPhysicsParameters3 parameters2 = parameters as IPhysicsParameters3;
-                if (parameters2 != null) { FireAbortComplete(parameters.Guid, true, parameters2.RequestID); }
+                IPhysicsParameters3 parameters3 = parameters as IPhysicsParameters3;
+                if (parameters3 != null) { FireAbortComplete(parameters.Guid, true, parameters3.RequestID); }
                 else { FireAbortComplete(parameters.Guid, true, Guid.Empty); }
                 return true;
             }
@@ -584,8 +584,8 @@ namespace Agilent.Physics
             // Errors are cleared per run, so RetrieveErrorInfo in PostExecute sees only this run's
             // entries.
             ClearErrors();
-            CurrentRequestID = physcialParameters.RequestID;
-            PrintInputParameters(physcialParameters);
+            CurrentRequestID = physicalParameters.RequestID;
+            PrintInputParameters(physicalParameters);
 
             //Default return value
             return false;
@@ -598,10 +598,10 @@ namespace Agilent.Physics
                 //Could do better lock management here vs. locking the parameters
                 if (m_currentAbortHandler.abortRequested())
                 {//It has aborted
-                    IPhysicsParameters3 parameters2 = parameters as IPhysicsParameters3;
+                    IPhysicsParameters3 parameters3 = parameters as IPhysicsParameters3;
                     lock (m_lockobject)
                     {
-                        if (parameters2 != null) { FireAbortComplete(parameters.Guid, true, parameters2.RequestID); }
+                        if (parameters3 != null) { FireAbortComplete(parameters.Guid, true, parameters3.RequestID); }
                         else { FireAbortComplete(parameters.Guid, true, Guid.Empty); }
                     }
                     // Raising AbortComplete before updating the previous state keeps the order
