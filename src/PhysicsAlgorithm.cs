@@ -350,7 +350,7 @@ namespace Agilent.Physics
         /// <returns>QueueID of the result to return</returns>
         public virtual int GetQueueID(IPhysicsParameters parameters)
         {
-            return 0;
+            return PhysicsServer.MainQueueId;
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Agilent.Physics
         /// <param name="server">The physics server that will run the constructed <see cref="IPhysicsAlgorithm"/></param>
         /// <param name="queue">The queue to which the algorithm will be assigned.</param>
         /// <returns>The instantiateded Physics Algorithm</returns>
-        public virtual IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server, int queue = 0)
+        public virtual IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server, int queue = PhysicsServer.MainQueueId)
         {
             return null;
         }

@@ -96,17 +96,6 @@ namespace Agilent.Physics
 
         public const int MainQueueId = 0;
 
-        /// <summary>
-        /// Only Undefined, whose value is 0, is used here: as the main queue's list index.
-        /// </summary>
-        private enum QueueServerStates
-        {
-            Undefined,
-            ShuttingDown,
-            Running,
-            Paused,
-        }
-
         private const int QueueServerMaxCount = 4;
         private List<QueueServer> m_QueueServers; // Queues that execute the commands
 
@@ -329,7 +318,7 @@ namespace Agilent.Physics
         {
             // Defaults to index 0, the main queue. A queue id that is not in the map also leaves
             // index 0, because TryGetValue writes 0 on a miss.
-            int queueIndex = (int) QueueServerStates.Undefined;    // By default use the physics queue
+            int queueIndex = 0;    // By default use the physics queue
 
             // optimize routing by when QueueID is designated (Multi-queue is enabled)...
             int queueId = (int)ProcessSourceQueue.Physics;
