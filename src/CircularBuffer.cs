@@ -59,7 +59,7 @@ public class CircularBuffer
                 // Callers must check IsEmpty first or handle this exception.
                 throw new Exception("Buffer is Empty.");
             }
-            string s = (string)m_Buffer[m_ReadPos];
+            string s = m_Buffer[m_ReadPos];
             m_ReadPos = (m_ReadPos + 1) % m_Size;
             m_Used--;
             return (s);

@@ -52,7 +52,7 @@ namespace Agilent.Physics
 				// kill the queue
 				base.Clear();
 				// push the new request
-				this.Enqueue((Object)requestToProcess);
+				this.Enqueue(requestToProcess);
 
 				IEnumerator enumerator2 = copyOfQueue.GetEnumerator();
 				while (enumerator2.MoveNext())
@@ -70,7 +70,7 @@ namespace Agilent.Physics
 		{
 			lock (m_lock)
 			{
-				this.Enqueue((Object)requestToProcess);
+				this.Enqueue(requestToProcess);
 				m_objectAvailable.Set();
 			}
 		}

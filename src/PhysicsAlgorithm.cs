@@ -297,7 +297,7 @@ namespace Agilent.Physics
         public virtual object InternalExecute(IPhysicsParameters parametersIn, IPhysicsAbortHandler newAbortHandler, bool hwSync=true)
         {
             //Store previous abort handler
-            IPhysicsAbortHandler oldAbortHandler = m_currentAbortHandler;
+            AbortHandler oldAbortHandler = m_currentAbortHandler;
             // The incoming parameters are cloned so that the Guid and abort handler set below do
             // not change the caller's object. The parameters must implement ICloneable and clone
             // to a PhysicsParameters, otherwise the casts throw.
@@ -308,7 +308,7 @@ namespace Agilent.Physics
             parameters.Guid = forkedAbortHandler.CurrentRunningGuid;
 
             //Setup
-            m_currentAbortHandler = (AbortHandler)newAbortHandler;
+            m_currentAbortHandler = forkedAbortHandler;
             ((PhysicsParameters)parameters).SetAbortHandler(newAbortHandler);
             // The hwSync argument replaces any earlier SyncWithHWRequired value before PreExecute
             // ORs in its own conditions.
@@ -318,7 +318,7 @@ namespace Agilent.Physics
             //Now run this algorithms specific implementations of execute
             this.Execute(parameters);
             //Restore
-            m_currentAbortHandler = (AbortHandler)oldAbortHandler;
+            m_currentAbortHandler = oldAbortHandler;
 
             return GetReturnData();
         }
@@ -862,7 +862,7 @@ namespace Agilent.Physics
             catch (Exception e)
             {
                 PhysicsTrace.TraceException(this.ToString() + ".VerifyClientSideBuffer()", e);
-                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".VerifyClientSideBuffer() - " + e.Message.ToString());
+                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".VerifyClientSideBuffer() - " + e.Message);
                 boolRetVal = false;
             }
 
@@ -910,7 +910,7 @@ namespace Agilent.Physics
             catch (Exception e)
             {
                 PhysicsTrace.TraceException(this.ToString() + ".AssignClientSideBuffer()", e);
-                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".AssignClientSideBuffer() - " + e.Message.ToString());
+                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".AssignClientSideBuffer() - " + e.Message);
             }
         }
 
@@ -958,7 +958,7 @@ namespace Agilent.Physics
             catch (Exception e)
             {
                 PhysicsTrace.TraceException(this.ToString() + ".UpdateClientSideBuffer()", e);
-                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".UpdateClientSideBuffer() - " + e.Message.ToString());
+                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".UpdateClientSideBuffer() - " + e.Message);
             }
         }
 
@@ -1001,7 +1001,7 @@ namespace Agilent.Physics
             catch (Exception e)
             {
                 PhysicsTrace.TraceException(this.ToString() + ".UpdateClientSideBuffer()", e);
-                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".UpdateClientSideBuffer() - " + e.Message.ToString());
+                this.insertError(Agilent.Physics.ReportEnumType.Exception, this.ToString() + ".UpdateClientSideBuffer() - " + e.Message);
             }
         }
 
@@ -1165,9 +1165,8 @@ namespace Agilent.Physics
                             handler(this, e);
 
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        Exception inner = ex.InnerException;
                         continue;
                     }
                 }
@@ -1220,9 +1219,8 @@ namespace Agilent.Physics
                         if (thisOwnerGuid == guid)
                             handler(this, args);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        Exception inner = ex.InnerException;
                         continue;
                     }
                 }

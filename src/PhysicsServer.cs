@@ -695,7 +695,7 @@ namespace Agilent.Physics
 
 			// doesAbortApply is set by FindAndRemove; when it stays false, the abort-complete
 			// event is raised here instead of by the running algorithm.
-			abortSuccessful = (m_RequestQueue.FindAndRemove(parameters, ref doesAbortApply)) is IPhysicsParameters ? true : false;
+			abortSuccessful = (m_RequestQueue.FindAndRemove(parameters, ref doesAbortApply)) is IPhysicsParameters;
             
 			// if the parameter is not in our queue, then inform the owner Physics Alg of our abort situation
 			// Note: We do not need to abort the Alg directly.  The queue is notified through another

@@ -121,7 +121,7 @@ namespace Agilent.Physics.ParallelBatch
                             catch (Exception e)
                             {
                                 Logging.PhysicsTrace.TraceException("", e);
-                                insertError(ReportEnumType.ES_Internal, e.Message.ToString());
+                                insertError(ReportEnumType.ES_Internal, e.Message);
                                 String info = "Error thrown by " + currentAlg.GetType().ToString() +
                                               " caught by physics server during acquisition:" + e.Message;
                                 insertError(ReportEnumType.ES_Internal, info);
